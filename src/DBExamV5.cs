@@ -67,6 +67,7 @@ namespace DBExamV5
         ///<param name="stateSaver">包含项目安装的当前状态的IDictionary</param>
         public override void Install(IDictionary stateSaver)
         {            
+            base.Install(stateSaver);
             // The config file is changed only after the copies and restore succeed, since any
             // exception above leaves Install.
             string connString;
