@@ -71,7 +71,6 @@ namespace DBExamV5
             // The config file is changed only after the copies and restore succeed, since any
             // exception above leaves Install.
             string connString;
-            Exception e;
             try
             {
                 //拷贝文件
@@ -103,8 +102,7 @@ namespace DBExamV5
             }
             catch (Exception error)
             {
-                e = error;
-                throw e;
+                throw error;
             }
             //修改配置文件
             try
@@ -145,8 +143,7 @@ namespace DBExamV5
             }
             catch (Exception error)
             {
-                e = error;
-                throw e;
+                throw error;
             }
         }
 
